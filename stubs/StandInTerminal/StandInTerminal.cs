@@ -62,13 +62,7 @@ namespace TelvonorStandIn
                     {
                         using (client)
                         {
-                            NetworkStream stream = client.GetStream();
-                            string request = ReadFrame(stream);
-                            if (request != null)
-                            {
-                                byte[] reply = Encoding.ASCII.GetBytes(Answer(request));
-                                stream.Write(reply, 0, reply.Length);
-                            }
+                            AnswerOne(client.GetStream());
                         }
                     });
                 }
@@ -91,18 +85,30 @@ namespace TelvonorStandIn
             {
                 using (var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1))
                 {
-                    string request;
-                    while ((request = ReadFrame(stream)) != null)
+                    while (AnswerOne(stream))
                     {
-                        byte[] reply = Encoding.ASCII.GetBytes(Answer(request));
-                        stream.Write(reply, 0, reply.Length);
-                        stream.Flush();
                     }
                 }
             }
             catch (IOException)
             {
             }
+        }
+
+        /// <summary>
+        /// Reads one request frame and writes its reply; false when the stream ends first.
+        /// </summary>
+        private static bool AnswerOne(Stream stream)
+        {
+            string request = ReadFrame(stream);
+            if (request == null)
+            {
+                return false;
+            }
+            byte[] reply = Encoding.ASCII.GetBytes(Answer(request));
+            stream.Write(reply, 0, reply.Length);
+            stream.Flush();
+            return true;
         }
 
         /// <summary>
@@ -123,7 +129,7 @@ namespace TelvonorStandIn
             return sb.ToString();
         }
 
-        public static string Answer(string request)
+        private static string Answer(string request)
         {
             var tags = new Dictionary<string, string>();
             for (int i = 9; i + 5 <= request.Length && int.TryParse(request.Substring(i + 2, 3), out int length)

@@ -11,7 +11,7 @@ namespace TelvonorPcPos.Tests
 {
     public class LanTests
     {
-        private static readonly PcPosRequest Purchase = new PcPosRequest { Amount = "15000", TerminalId = "12345678", InvoiceNumber = "INV1", KalaBarg = "KB9" };
+        internal static readonly PcPosRequest Purchase = new PcPosRequest { Amount = "15000", TerminalId = "12345678", InvoiceNumber = "INV1", KalaBarg = "KB9" };
 
         internal static void AssertApproved(PcPosResult result)
         {

@@ -6,7 +6,6 @@ namespace TelvonorPcPos.Tests
 {
     public class SerialTests : IClassFixture<SerialTerminal>
     {
-        private static readonly PcPosRequest Purchase = new PcPosRequest { Amount = "15000", TerminalId = "12345678", InvoiceNumber = "INV1", KalaBarg = "KB9" };
         private readonly SerialTerminal _terminal;
 
         public SerialTests(SerialTerminal terminal)
@@ -18,15 +17,15 @@ namespace TelvonorPcPos.Tests
         public async Task SendTransaction_BlockingAndAsync_OverAPty()
         {
             PcPosClient client = PcPosClient.CreateSerialClient(_terminal.PortPath);
-            LanTests.AssertApproved(client.SendTransaction(Purchase));
-            LanTests.AssertApproved(await client.SendTransactionAsync(Purchase));
+            LanTests.AssertApproved(client.SendTransaction(LanTests.Purchase));
+            LanTests.AssertApproved(await client.SendTransactionAsync(LanTests.Purchase));
         }
 
         [Fact]
         public void Trace_MatchesThePortNameInAnyCase()
         {
             string file = TraceTests.Run(_terminal.PortPath.ToUpperInvariant(),
-                () => PcPosClient.CreateSerialClient(_terminal.PortPath).SendTransaction(Purchase));
+                () => PcPosClient.CreateSerialClient(_terminal.PortPath).SendTransaction(LanTests.Purchase));
 
             Assert.Contains(" DLL CALL sync", file);
             Assert.Contains(" SERIAL BEGIN sync baud=9600", file);
