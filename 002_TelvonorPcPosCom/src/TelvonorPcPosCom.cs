@@ -268,9 +268,9 @@ namespace TelvonorPcPosCom
         {
             if (s == null) return "";
             // Backslashes are doubled first so that the backslashes added by the later
-            // replacements are not doubled again. Only backslash, quote, CR, LF and tab are
-            // escaped.
-            return s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
+            // replacements are not doubled again. Other control characters become \u00XX.
+            s = s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
+            return System.Text.RegularExpressions.Regex.Replace(s, @"[\x00-\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4"));
         }
     }
 

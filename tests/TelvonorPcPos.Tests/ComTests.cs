@@ -29,6 +29,7 @@ namespace TelvonorPcPos.Tests
             Assert.Contains("\\r\\nIN=77", json);
             Assert.EndsWith($",\"RawRequest\":\"0034RQ029AM0042500TL002T1IN00277PD0011\",\"Connection\":\"LAN 127.0.0.1:{Terminal.LanPort}\"}}", json);
             Assert.Equal("0034RQ029AM0042500TL002T1IN00277PD0011", pos.GetLastRawRequest());
+            Assert.Equal("25\u0002", System.Text.Json.JsonDocument.Parse(Send(pos, useAsync, "25\u0002")).RootElement.GetProperty("Amount").GetString());
         }
 
         [Fact]

@@ -26,6 +26,7 @@ namespace TelvonorPcPos.Tests
 
             Assert.Equal("0027RQ022AM0041000IN00212PD0011", Encoding.ASCII.GetString(packet));
             Assert.Equal("0027RQ022AM0041000IN00212PD0011", client.GetLastRawRequest());
+            Assert.Equal("0018RQ013ST002X1PD0011", Encoding.ASCII.GetString(client.PackRequestClient(new PcPosRequest { Tag = "X1" })));
         }
 
         [Fact]

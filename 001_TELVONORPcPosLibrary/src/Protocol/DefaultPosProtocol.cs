@@ -57,6 +57,7 @@ namespace TELVONOR.PcPosLibrary.Protocol
             if (!string.IsNullOrEmpty(request.TerminalId)) tags["TL"] = request.TerminalId;
             if (!string.IsNullOrEmpty(request.RRN)) tags["RN"] = request.RRN;
             if (!string.IsNullOrEmpty(request.TransactionStep)) tags["TS"] = request.TransactionStep;
+            if (!string.IsNullOrEmpty(request.Tag)) tags["ST"] = request.Tag;
             if (!string.IsNullOrEmpty(request.InvoiceNumber)) tags["IN"] = request.InvoiceNumber;
             if (!string.IsNullOrEmpty(request.SignCode)) tags["SD"] = request.SignCode;
             if (!string.IsNullOrEmpty(request.KalaBarg)) tags["KB"] = request.KalaBarg;

@@ -29,9 +29,8 @@ namespace TELVONOR.PcPosLibrary.Transport
         public StopBits StopBits { get; set; } = StopBits.One;
 
         /// <summary>
-        /// In the blocking path each SerialPort read or write waits up to these many milliseconds.
-        /// The async path instead uses ReadTimeout as one deadline for the whole write-and-read
-        /// exchange and does not apply WriteTimeout.
+        /// Each SerialPort read or write waits up to these many milliseconds. The async path also
+        /// uses ReadTimeout as one deadline for the whole write-and-read exchange.
         /// </summary>
         public int ReadTimeout { get; set; } = 12000;
         public int WriteTimeout { get; set; } = 12000;
@@ -149,6 +148,9 @@ namespace TELVONOR.PcPosLibrary.Transport
 
             using (var serial = new SerialPort(PortName, BaudRate, Parity, DataBits, StopBits))
             {
+                serial.ReadTimeout = ReadTimeout;
+                serial.WriteTimeout = WriteTimeout;
+
                 setStage("opening port");
                 serial.Open();
                 SerialDiagnostics.Write(this, "SERIAL OPENED");
