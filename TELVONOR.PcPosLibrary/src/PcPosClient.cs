@@ -148,8 +148,7 @@ namespace TELVONOR.PcPosLibrary
         /// </summary>
         public static PcPosClient CreateLanClient(string ip, int port, int timeout = 12000)
         {
-            IPosProtocol protocol = new DefaultPosProtocol();
-            return CreateLanClient(ip, port, protocol, timeout);
+            return CreateLanClient(ip, port, new DefaultPosProtocol(), timeout);
         }
 
         public static PcPosClient CreateLanClient(string ip, int port, IPosProtocol protocol, int timeout = 12000)
@@ -170,8 +169,7 @@ namespace TELVONOR.PcPosLibrary
         /// </summary>
         public static PcPosClient CreateSerialClient(string portName, int baudRate = 9600)
         {
-            IPosProtocol protocol = new DefaultPosProtocol();
-            return CreateSerialClient(portName, protocol, baudRate);
+            return CreateSerialClient(portName, new DefaultPosProtocol(), baudRate);
         }
 
         public static PcPosClient CreateSerialClient(string portName, IPosProtocol protocol, int baudRate = 9600)

@@ -254,7 +254,7 @@ namespace TelvonorPcPosCom
             var v = GetProp(o, n);
             // Only a real boxed true gives true. A string "true", a null value or a missing
             // property gives false.
-            return v is bool && (bool)v;
+            return v is bool b && b;
         }
 
         /// <summary>
