@@ -4,7 +4,6 @@
  * IsTransportError to an object of this same type, so callers read one shape for both successes
  * and failures.
  */
-using System;
 
 namespace TELVONOR.PcPosLibrary
 {

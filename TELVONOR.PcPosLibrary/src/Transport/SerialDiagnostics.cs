@@ -5,7 +5,6 @@
  * cannot interrupt a transaction.
  */
 using System;
-using System.IO.Ports;
 
 namespace TELVONOR.PcPosLibrary.Transport
 {
